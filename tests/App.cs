@@ -51,9 +51,9 @@ sealed class App : IDisposable
         WaitFor("[webview] ");
     }
 
-    public bool Running { get { return Proc != null ? !Proc.HasExited : ui.IsAlive; } }
-    public string Log { get { return File.ReadAllText(Path.Combine(Dir, "CalsaVik", "pc.log")); } }
-    public string Config { get { return File.ReadAllText(Path.Combine(Dir, "CalsaVik", "config.json")); } }
+    public bool Running { get { return ui.IsAlive; } }
+    public string Log { get { return File.ReadAllText(Path.Combine(Cfg.Dir, "pc.log")); } }
+    public string Config { get { return File.ReadAllText(Cfg.FilePath); } }
 
     public void Send(string line)
     {
@@ -65,7 +65,7 @@ sealed class App : IDisposable
     }
     public void WaitFor(string text, int times = 1)
     {
-        Until(() => Count(text) >= times, "no \"" + text + "\" in:\n" + string.Join("\n", output));
+        Until(() => Count(text) >= times, "no \"" + text + "\" on standard output");
     }
     public T Ui<T>(Func<T> f)
     {
