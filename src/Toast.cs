@@ -36,7 +36,6 @@ namespace CalsaVik
             TopMost = true;
             Size = new Size(300, 90);
             BackColor = Color.White;
-            Cursor = Cursors.Hand;
             Timer life = new Timer();
             life.Interval = 5000;
             life.Tick += delegate { Close(); };
