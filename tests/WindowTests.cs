@@ -59,14 +59,16 @@ public class WindowTests
             NotifyIcon tray = app.Field<NotifyIcon>("tray");
             ToolStripMenuItem top = app.Field<ToolStripMenuItem>("miTop");
             // 进程内的 exe 是测试宿主，图标从测试目录载入
-            app.SetField("icoNormal", MainForm.LoadIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tray.png")));
-            app.SetField("icoAlert", MainForm.LoadIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dot.ico")));
+            System.Drawing.Icon normal = MainForm.LoadIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tray.png"));
+            System.Drawing.Icon alert = MainForm.LoadIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dot.ico"));
+            app.SetField("icoNormal", normal);
+            app.SetField("icoAlert", alert);
 
             app.Send("{\"cmd\":\"unread\",\"args\":3}");
             App.Until(() => app.Ui(() => tray.Text) == "微聊 · 3 条未读");
             Assert.Equal("打开微聊（3 条未读）", app.Ui(() => top.Text));
-            App.Until(() => app.Ui(() => tray.Icon) == app.Field<object>("icoAlert"));
-            App.Until(() => app.Ui(() => tray.Icon) == app.Field<object>("icoNormal"));
+            App.Until(() => app.Ui(() => tray.Icon) == alert);
+            App.Until(() => app.Ui(() => tray.Icon) == normal);
 
             app.Send("{\"cmd\":\"unread\",\"args\":-2}");
             App.Until(() => app.Ui(() => tray.Text) == "微聊");
@@ -76,7 +78,7 @@ public class WindowTests
             app.Send("{\"cmd\":\"unread\",\"args\":2}");
             app.Send("{\"cmd\":\"clear\"}");
             App.Until(() => app.Ui(() => tray.Text) == "微聊");
-            Assert.Same(app.Field<object>("icoNormal"), app.Ui(() => tray.Icon));
+            Assert.Same(normal, app.Ui(() => tray.Icon));
         }
     }
 
